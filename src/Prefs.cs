@@ -39,7 +39,7 @@ namespace Capturaya
 
             var titulo = new Label { Text = L10n.T("Atajo para capturar"), Location = new Point(16, 16), AutoSize = true };
             Atajo = new TextBox { ReadOnly = true, Location = new Point(16, 40), Width = 428, Text = KeyName(Shortcut), Cursor = Cursors.Hand };
-            Pista = new Label { Location = new Point(16, 70), Size = new Size(428, 36), ForeColor = SystemColors.GrayText };
+            Pista = new Label { Location = new Point(16, 70), Size = new Size(428, 36) };
             Inicio = new CheckBox { Text = L10n.T("Abrir Capturaya al iniciar Windows"), Location = new Point(16, 112), AutoSize = true };
             var cerrar = new Button { Text = L10n.T("Cerrar"), Location = new Point(344, 156), Size = new Size(100, 28), DialogResult = DialogResult.Cancel };
             ShowHint();
@@ -122,6 +122,7 @@ namespace Capturaya
                 Register(window, old);
                 Atajo.Text = KeyName(old);
                 Pista.Text = L10n.T("Ese atajo lo usa otra app. Prueba otro.");
+                Pista.ForeColor = Color.Firebrick;
                 return false;
             }
             using (RegistryKey r = Registry.CurrentUser.CreateSubKey(RegKey))
@@ -134,6 +135,7 @@ namespace Capturaya
         private void ShowHint()
         {
             Pista.Text = L10n.T("Haz clic y pulsa la combinación. Por defecto {0}.", KeyName(Default));
+            Pista.ForeColor = SystemColors.GrayText;
         }
 
         private static void StartWithWindows(bool on)
