@@ -227,14 +227,24 @@ namespace Capturaya.Tests
             }
         }
 
+        // Una carpeta nueva con una imagen lisa de w x h, in.png, para las ejecuciones de Demo.
+        static string Folder(int w, int h)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "capturaya-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            using (var b = new Bitmap(w, h))
+            {
+                using (Graphics g = Graphics.FromImage(b)) g.Clear(Color.SteelBlue);
+                b.Save(Path.Combine(dir, "in.png"), ImageFormat.Png);
+            }
+            return dir;
+        }
+
         [Fact]
         public void DemoWritesItsFourFrames()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "capturaya-demo-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            string img = Path.Combine(dir, "in.png");
-            using (var b = new Bitmap(640, 400)) { using (Graphics g = Graphics.FromImage(b)) g.Clear(Color.SteelBlue); b.Save(img, ImageFormat.Png); }
-            Demo.Run(img, dir);
+            string dir = Folder(640, 400);
+            Demo.Run(Path.Combine(dir, "in.png"), dir);
             foreach (string name in new[] { "demo-win-inicio", "demo-win-edicion", "demo-win-halo" })
                 using (var b = new Bitmap(Path.Combine(dir, name + ".png"))) Assert.Equal(new Size(640, 400), b.Size);
             using (var b = new Bitmap(Path.Combine(dir, "demo-win-resultado.png"))) Assert.True(b.Width < 640 && b.Height < 400);
@@ -244,11 +254,8 @@ namespace Capturaya.Tests
         [Fact]
         public void BenchWritesTheHaloRateAndTheSnappedShape()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "capturaya-prueba-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            string img = Path.Combine(dir, "in.png");
-            using (var b = new Bitmap(320, 200)) { using (Graphics g = Graphics.FromImage(b)) g.Clear(Color.SteelBlue); b.Save(img, ImageFormat.Png); }
-            Demo.Perf(img, dir);
+            string dir = Folder(320, 200);
+            Demo.Perf(Path.Combine(dir, "in.png"), dir);
             string log = File.ReadAllText(Path.Combine(dir, "prueba.txt"));
             Assert.Matches(@"halo: [1-9][0-9.,]* repintados/s", log);
             Assert.Contains("figura tras quedarse quieto: circulo", log);
