@@ -51,11 +51,11 @@ namespace Capturaya
 
             // Si el atajo no se puede registrar (lo usa otra app) el programa arranca igual: se
             // captura desde el menú y el aviso manda a Ajustes.
-            string atajo = Prefs.KeyName(Prefs.Shortcut);
-            if (Prefs.Register(Handle, Prefs.Shortcut))
-                Icono.ShowBalloonTip(5000, L10n.T("Capturaya está lista"), L10n.T("Pulsa {0} para capturar. Está aquí, en la bandeja.", atajo), ToolTipIcon.Info);
+            Keys atajo = Prefs.Shortcut;
+            if (Prefs.Register(Handle, atajo))
+                Icono.ShowBalloonTip(5000, L10n.T("Capturaya está lista"), L10n.T("Pulsa {0} para capturar. Está aquí, en la bandeja.", Prefs.KeyName(atajo)), ToolTipIcon.Info);
             else
-                Icono.ShowBalloonTip(5000, "Capturaya", L10n.T("El atajo {0} lo usa otra app: cámbialo en Ajustes.", atajo), ToolTipIcon.Warning);
+                Icono.ShowBalloonTip(5000, "Capturaya", L10n.T("El atajo {0} lo usa otra app: cámbialo en Ajustes.", Prefs.KeyName(atajo)), ToolTipIcon.Warning);
 
             Updater.StartAutoChecks(this);
         }
