@@ -105,6 +105,15 @@ namespace Capturaya.Tests
                     Assert.Equal(Blue.ToArgb(), r.GetPixel(70, 150).ToArgb());
                 }
 
+                // Marcador (M): un trazo ancho y translúcido, el azul se ve debajo.
+                Ui.Key(f, Keys.M);
+                Ui.Drag(f, new Point(20, 30), new Point(180, 30));
+                using (Bitmap r = f.Render())
+                {
+                    Color c = r.GetPixel(100, 35);
+                    Assert.True(c.R > 60 && c.R < 200 && c.B > 60, c.ToString());
+                }
+
                 // Pixelar: las rayas de un píxel se promedian en gris.
                 Ui.Key(f, Keys.X);
                 Ui.Drag(f, new Point(240, 100), new Point(360, 220));

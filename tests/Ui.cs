@@ -24,6 +24,10 @@ namespace Capturaya.Tests
         public static void Drag(Control c, Point a, Point b)
         {
             Call(c, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, a.X, a.Y, 0));
+            // Un ratón de verdad deja pintar entre la pulsación y el primer movimiento.
+            using (var bmp = new Bitmap(c.Width, c.Height))
+            using (Graphics g = Graphics.FromImage(bmp))
+                Call(c, "OnPaint", new PaintEventArgs(g, c.ClientRectangle));
             Call(c, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, (a.X + b.X) / 2, (a.Y + b.Y) / 2, 0));
             Call(c, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, b.X, b.Y, 0));
             Call(c, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, b.X, b.Y, 0));
