@@ -17,6 +17,7 @@ namespace Capturaya
                                      System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
             using (Graphics bg = Graphics.FromImage(back))
                 bg.DrawImage(src, 0, 0, scr.Bounds.Width, scr.Bounds.Height);
+            src.Dispose();
             OverlayForm f = new OverlayForm(new CaptureSession(), scr, back);
             System.Text.StringBuilder log = new System.Text.StringBuilder();
             int step = 0;
@@ -100,13 +101,18 @@ namespace Capturaya
                 g.DrawImage(src, 0, 0, src.Width, src.Height);
             OverlayForm f = new OverlayForm(new CaptureSession(), Screen.PrimaryScreen, back);
             f.Bounds = new Rectangle(0, 0, src.Width, src.Height);
+            src.Dispose();
             f.UiScale = 1.5f;
             f.CreateControl();                   // sin mostrarla
 
-            f.DemoFrame(false).Save(System.IO.Path.Combine(dir, "demo-win-inicio.png"), ImageFormat.Png);
-            f.DemoFrame(true).Save(System.IO.Path.Combine(dir, "demo-win-edicion.png"), ImageFormat.Png);
-            f.Render().Save(System.IO.Path.Combine(dir, "demo-win-resultado.png"), ImageFormat.Png);
-            f.DemoShapes().Save(System.IO.Path.Combine(dir, "demo-win-halo.png"), ImageFormat.Png);
+            using (Bitmap frame = f.DemoFrame(false))
+                frame.Save(System.IO.Path.Combine(dir, "demo-win-inicio.png"), ImageFormat.Png);
+            using (Bitmap frame = f.DemoFrame(true))
+                frame.Save(System.IO.Path.Combine(dir, "demo-win-edicion.png"), ImageFormat.Png);
+            using (Bitmap frame = f.Render())
+                frame.Save(System.IO.Path.Combine(dir, "demo-win-resultado.png"), ImageFormat.Png);
+            using (Bitmap frame = f.DemoShapes())
+                frame.Save(System.IO.Path.Combine(dir, "demo-win-halo.png"), ImageFormat.Png);
         }
     }
 }
