@@ -242,8 +242,8 @@ internal static class Shapes
         Result tpl = MatchTemplates(r, yUp);
         if (tpl != null) return tpl;
 
-        List<PointF> d0 = RhombusByAxes(r, diag);
-        if (d0 != null) return new Result { Name = "rombo", Points = Closed(d0) };
+        List<PointF> byAxes = RhombusByAxes(r, diag);
+        if (byAxes != null) return new Result { Name = "rombo", Points = Closed(byAxes) };
 
         // Por último, la elipse con más tolerancia.
         if (c.Count <= 4 && ell != null && ell.Item2 < 0.08)
@@ -365,14 +365,14 @@ internal static class Shapes
         // Built on first use and kept in the static field afterwards.
         if (templates != null) return templates;
         // Curva clásica del corazón.
-        var star = Enumerable.Range(0, 200).Select(i =>
+        var heart = Enumerable.Range(0, 200).Select(i =>
         {
             double a = i / 200.0 * 2 * Math.PI;
             return new PointF((float)(16 * Math.Pow(Math.Sin(a), 3)),
                               (float)(13 * Math.Cos(a) - 5 * Math.Cos(2 * a) - 2 * Math.Cos(3 * a) - Math.Cos(4 * a)));
         }).ToList();
 
-        templates = new List<Template> { MakeTemplate("corazon", star) };
+        templates = new List<Template> { MakeTemplate("corazon", heart) };
         return templates;
     }
 
@@ -500,14 +500,14 @@ internal static class Shapes
         double n = r.Count;
         double cx = r.Average(p => p.X), cy = r.Average(p => p.Y);
 
-        double s2 = 0, c2 = 0, axy = 0;
+        double sxx = 0, syy = 0, sxy = 0;
         foreach (var p in r)
         {
             double dx = p.X - cx, dy = p.Y - cy;
-            c2 += dx * dx; s2 += dy * dy; axy += dx * dy;
+            sxx += dx * dx; syy += dy * dy; sxy += dx * dy;
         }
         // Principal axis from the second moments, in radians.
-        double ang = 0.5 * Math.Atan2(2 * axy, c2 - s2);
+        double ang = 0.5 * Math.Atan2(2 * sxy, sxx - syy);
 
         // Se endereza si el eje está a menos de 8º de la horizontal o la vertical.
         double axis = Math.Round(ang / (Math.PI / 2)) * (Math.PI / 2);
@@ -691,16 +691,16 @@ internal static class Shapes
         }
         double phi = 0.5 * Math.Atan2(2 * sxy, sxx - syy);
         double ux = Math.Cos(phi), uy = Math.Sin(phi), vx = -Math.Sin(phi), vy = Math.Cos(phi);
-        double s2 = 0, v2 = 0;
+        double u2 = 0, v2 = 0;
         foreach (var p in r)
         {
             double d1 = p.X - x0, d2 = p.Y - y0;
             double u = d1 * ux + d2 * uy, v = d1 * vx + d2 * vy;
-            s2 += u * u; v2 += v * v;
+            u2 += u * u; v2 += v * v;
         }
         // For points spread evenly in angle on an ellipse, the mean of u squared is a²/2, hence
         // sqrt(2·mean). A circle of radius 10 gives a mean of 50 and a radius of 10.
-        double cx = x0, cy = y0, a0 = Math.Sqrt(2 * s2 / n), b0 = Math.Sqrt(2 * v2 / n);
+        double cx = x0, cy = y0, a0 = Math.Sqrt(2 * u2 / n), b0 = Math.Sqrt(2 * v2 / n);
         var acu = r.Select(p => (p.X - x0) * ux + (p.Y - y0) * uy).ToList();
         var acv = r.Select(p => (p.X - x0) * vx + (p.Y - y0) * vy).ToList();
         double ru = (acu.Max() - acu.Min()) / 2, rv = (acv.Max() - acv.Min()) / 2;
@@ -723,8 +723,8 @@ internal static class Shapes
         // A circle has no orientation, so phi is reset.
         if (circle) { b0 = a0 = (a0 + b0) / 2; phi = 0; }
         // Se endereza si el eje está a menos de 8º de la horizontal o la vertical.
-        double halp = Math.Round(phi / (Math.PI / 2)) * (Math.PI / 2);
-        if (Math.Abs(phi - halp) < 8 * Deg) phi = halp;
+        double axis = Math.Round(phi / (Math.PI / 2)) * (Math.PI / 2);
+        if (Math.Abs(phi - axis) < 8 * Deg) phi = axis;
 
         double Cphi = Math.Cos(phi), Sphi = Math.Sin(phi);
         var pts = new List<PointF>();
@@ -769,9 +769,9 @@ internal static class Shapes
     // Resamplea por longitud de arco a n puntos (plantilla de $1).
     public static List<PointF> Resample(IList<PointF> p, int n)
     {
-        double I = PathLength(p);
-        if (I <= 0 || n <= 1) return new List<PointF>(p);
-        double step = I / (n - 1), acc = 0;
+        double length = PathLength(p);
+        if (length <= 0 || n <= 1) return new List<PointF>(p);
+        double step = length / (n - 1), acc = 0;
         var outp = new List<PointF> { p[0] };
         PointF prev = p[0];
         int i = 1;
