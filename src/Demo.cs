@@ -14,7 +14,7 @@ namespace Capturaya
             // The buffer matches the primary screen, and the image is stretched to fill it
             // whatever its size.
             Bitmap back = new Bitmap(scr.Bounds.Width, scr.Bounds.Height,
-                                     System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
+                                     PixelFormat.Format32bppPArgb);
             using (Graphics bg = Graphics.FromImage(back))
                 bg.DrawImage(src, 0, 0, scr.Bounds.Width, scr.Bounds.Height);
             src.Dispose();

@@ -110,8 +110,8 @@ static class Updater {
     every6h = new System.Windows.Forms.Timer() { Interval = 6 * 3600 * 1000 };
     every6h.Tick += (s, e) => Check(false, ui);
     every6h.Start();
-    Microsoft.Win32.SystemEvents.PowerModeChanged += (s, e) => {
-      if (e.Mode == Microsoft.Win32.PowerModes.Resume)
+    SystemEvents.PowerModeChanged += (s, e) => {
+      if (e.Mode == PowerModes.Resume)
         Task.Delay(30000).ContinueWith(_ => ui.BeginInvoke(new Action(() => Check(false, ui))));
     };
   }
